@@ -63,7 +63,8 @@ namespace Nait
 
         /// <summary>
         /// Checks the fields file first and then the spec file, shows an error box and returns
-        /// false at the first one missing, so neither table is loaded unless both files exist.
+        /// false at the first one missing or unreadable, so neither table is loaded unless both
+        /// files read.
         /// </summary>
         public bool ReadCSV()
         {
@@ -77,8 +78,11 @@ namespace Nait
                 MessageBox.Show("Report validation file '" + Path.GetFileName(this.naitSpecFile) + "' does not exist, please contact software support team.", this.appName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
-            this.dtRepCol = ReadCSVToDataTable(naitFieldsFile, true);
-            this.dtDataSpec = ReadCSVToDataTable(naitSpecFile, true);
+            DataTable dtFields = ReadCSVToDataTable(naitFieldsFile, true);
+            DataTable dtSpec = ReadCSVToDataTable(naitSpecFile, true);
+            if (dtFields == null || dtSpec == null) return false;
+            this.dtRepCol = dtFields;
+            this.dtDataSpec = dtSpec;
             return true;
         }
 
@@ -405,18 +409,18 @@ namespace Nait
             else if (colName.Equals("NAIT Visual Tag ID".ToLower()))
             {
                 if (cellVal.Length == 0) return true;
-                // Three forms are accepted: 1 to 4 characters from the A-z range, a two-digit
-                // group starting with 0 or 1, then 1 to 6 digits ("AB-12-345"); seven digits, an
-                // optional two-digit group, then 1 to 6 digits ("1234567-05-12"); or three digits,
-                // twelve digits, then seven digits or 1 to 4 characters with optional "-digits".
-                string reg = "^[A-z]{1,4}-[01]\\d-\\d{1,6}$|^\\d{7}-([01]\\d-)?\\d{1,6}$|^\\d{3}-\\d{12}-(\\d{7}|[A-z]{1,4}(-\\d{1,6})?)$";
+                // Three forms are accepted: 1 to 4 letters, a two-digit group starting with 0 or 1,
+                // then 1 to 6 digits ("AB-12-345"); seven digits, an optional two-digit group, then
+                // 1 to 6 digits ("1234567-05-12"); or three digits, twelve digits, then seven
+                // digits or 1 to 4 letters with optional "-digits".
+                string reg = "^[A-Za-z]{1,4}-[01]\\d-\\d{1,6}$|^\\d{7}-([01]\\d-)?\\d{1,6}$|^\\d{3}-\\d{12}-(\\d{7}|[A-Za-z]{1,4}(-\\d{1,6})?)$";
                 if (!new Regex(reg).IsMatch(cellVal)) return false;
             }
             else if (colName.Equals("NAIT Visual Tag Number".ToLower()))
             {
                 if (cellVal.Length == 0) return true;
                 // Same three forms as NAIT Visual Tag ID.
-                string reg = "^[A-z]{1,4}-[01]\\d-\\d{1,6}$|^\\d{7}-([01]\\d-)?\\d{1,6}$|^\\d{3}-\\d{12}-(\\d{7}|[A-z]{1,4}(-\\d{1,6})?)$";
+                string reg = "^[A-Za-z]{1,4}-[01]\\d-\\d{1,6}$|^\\d{7}-([01]\\d-)?\\d{1,6}$|^\\d{3}-\\d{12}-(\\d{7}|[A-Za-z]{1,4}(-\\d{1,6})?)$";
                 if (!new Regex(reg).IsMatch(cellVal)) return false;
             }
             else if (colName.Equals("Other Animal Identifiers".ToLower()))
@@ -485,12 +489,12 @@ namespace Nait
         /// Reads a comma-delimited file into a table whose columns are all strings. With
         /// hasColName, the first record supplies the column names; without it, the columns are
         /// named col_0, col_1, and so on, and the first record is kept as data. A record shorter
-        /// than the first leaves its remaining cells empty.
+        /// than the first leaves its remaining cells empty, and fields beyond its width are dropped.
         /// </summary>
         private DataTable ReadCSVToDataTable(string csvFile, bool hasColName)
         {
             DataTable dtCsv = new DataTable();
-            TextFieldParser csvReader = new TextFieldParser(csvFile);
+            using TextFieldParser csvReader = new TextFieldParser(csvFile);
             csvReader.TextFieldType = FieldType.Delimited;
             csvReader.SetDelimiters(new string[] { "," });
             bool after1stFieldRead = true;
@@ -539,7 +543,7 @@ namespace Nait
                 {
                     DataRow newRow = dtCsv.NewRow();
                     int idx = 0;
-                    foreach (string fieldVal in fieldData)
+                    foreach (string fieldVal in fieldData.Take(dtCsv.Columns.Count))
                     {
                         newRow[idx] = fieldVal;
                         idx++;

@@ -221,13 +221,15 @@ namespace Nait.Tests
         }
 
         [Fact]
-        public void ReadCSV_with_a_repeated_header_shows_an_error()
+        public void ReadCSV_with_a_repeated_header_shows_an_error_and_returns_false()
         {
             WithDataFile("NaitSpec.csv", "ColName,Comment,colname\n", () =>
             {
                 var validator = new Validator("Nait tests");
-                Assert.Equal(new[] { "Nait tests" }, ClosingBoxes(() => validator.ReadCSV()));
-                Assert.Equal(Movement.Take(8), validator.GetVisibleColumns("Movement"));
+                bool read = true;
+                Assert.Equal(new[] { "Nait tests" }, ClosingBoxes(() => read = validator.ReadCSV()));
+                Assert.False(read);
+                Assert.Empty(validator.GetVisibleColumns("Movement"));
             });
         }
     }
