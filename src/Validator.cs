@@ -186,7 +186,7 @@ namespace Nait
         /// </summary>
         public DataTable ValidateReportOneRow(string stdRepName, DataTable dtReport, DataRow row, string colName_Valid, bool saveResult)
         {
-            // unitTest1: skips empty row 
+            // skips empty row
             bool allEmptyVals = true;
             for (int j = 0; j < dtReport.Columns.Count - 2; j++)
             {
@@ -199,15 +199,15 @@ namespace Nait
             }
             if (allEmptyVals) return null;
 
-            // unitTest2: validate other columns
+            // validate other columns
             bool passed = true;
             // The current status is read before any check, because its old value decides below
             // whether the new status may overwrite it.
             string valid = row[colName_Valid].ToString();
-            DataTable UT2 = new DataTable();
-            UT2.Columns.Add("Column", typeof(string));
-            UT2.Columns.Add("Invalid Data", typeof(string));
-            UT2.Columns.Add("Comments", typeof(string));
+            DataTable dtErrors = new DataTable();
+            dtErrors.Columns.Add("Column", typeof(string));
+            dtErrors.Columns.Add("Invalid Data", typeof(string));
+            dtErrors.Columns.Add("Comments", typeof(string));
 
             for (int j = 0; j < dtReport.Columns.Count - 2; j++)
             {
@@ -224,19 +224,19 @@ namespace Nait
                         // Trailing digits and spaces are stripped so numbered copies share one
                         // spec row, e.g. "Date Sent 2" becomes "Date Sent"; unlike
                         // ValidateCellVal, this lookup is case-sensitive.
-                        string colName2 = new Regex("\\s*\\d+$").Replace(colName, "");
+                        string specColName = new Regex("\\s*\\d+$").Replace(colName, "");
                         // If several spec rows share the name, the last one's comment is kept; if
                         // none match, the comment stays empty.
-                        IEnumerable<DataRow> res = dtDataSpec.Rows.Cast<DataRow>().Where(r => r.Field<string>("ColName") == colName2);
+                        IEnumerable<DataRow> res = dtDataSpec.Rows.Cast<DataRow>().Where(r => r.Field<string>("ColName") == specColName);
                         foreach (DataRow r in res)
                         {
                             comment = r["Comment"].ToString();
                         }
-                        DataRow rowErr = UT2.NewRow();
+                        DataRow rowErr = dtErrors.NewRow();
                         rowErr["Column"] = colName;
                         rowErr["Invalid Data"] = cellVal;
                         rowErr["Comments"] = comment;
-                        UT2.Rows.Add(rowErr);
+                        dtErrors.Rows.Add(rowErr);
                     }
                 }
             }
@@ -254,7 +254,7 @@ namespace Nait
                 if (!(valid.Equals("1") || valid.Equals("2"))) // not class report with corrections type
                     row[colName_Valid] = 3; // not a report, year class for another report maybe. Mis-arrangement corrrections type report
             }
-            return UT2;
+            return dtErrors;
         }
 
         /// <summary>
@@ -497,11 +497,11 @@ namespace Nait
             using TextFieldParser csvReader = new TextFieldParser(csvFile);
             csvReader.TextFieldType = FieldType.Delimited;
             csvReader.SetDelimiters(new string[] { "," });
-            bool after1stFieldRead = true;
+            bool isFirstRecord = true;
             while (!csvReader.EndOfData)
             {
                 string[] fieldData = csvReader.ReadFields();
-                if (after1stFieldRead)
+                if (isFirstRecord)
                 {
                     List<string> lst = new List<string>();
                     if (hasColName)
@@ -537,7 +537,7 @@ namespace Nait
                         }
                         dtCsv.Rows.Add(newRow);
                     }
-                    after1stFieldRead = false;
+                    isFirstRecord = false;
                 }
                 else
                 {
