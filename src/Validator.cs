@@ -584,9 +584,8 @@ namespace Nait
         /// </summary>
         private bool IsNumber(string txt)
         {
-            long outa;
-            bool result = Int64.TryParse(txt, out outa);
-            return result;
+            long parsed;
+            return Int64.TryParse(txt, out parsed);
         }
 
         /// <summary>
@@ -594,9 +593,8 @@ namespace Nait
         /// </summary>
         private bool IsDouble(string txt)
         {
-            double outa;
-            bool result = double.TryParse(txt, out outa);
-            return result;
+            double parsed;
+            return double.TryParse(txt, out parsed);
         }
 
         /// <summary>
@@ -605,9 +603,8 @@ namespace Nait
         /// </summary>
         private bool IsDate(string txt)
         {
-            DateTime outa;
-            bool result = DateTime.TryParse(txt, out outa);
-            return result;
+            DateTime parsed;
+            return DateTime.TryParse(txt, out parsed);
         }
 
         /// <summary>
