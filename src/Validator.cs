@@ -551,7 +551,6 @@ namespace Nait
                     dtCsv.Rows.Add(newRow);
                 }
             }
-            csvReader.Close();
             return dtCsv;
         }
 
